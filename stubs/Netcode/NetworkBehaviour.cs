@@ -1,22 +1,128 @@
-// Stand-in for Unity.Netcode's NetworkBehaviour and NetworkObject (skeleton, to be filled in).
+// Stand-in for Unity.Netcode's NetworkBehaviour and NetworkObject. Spawns stay on this machine:
+// each machine's host part spawns the same objects in the same order, so the ids match.
+using System;
 using UnityEngine;
 
 namespace Unity.Netcode
 {
     public class NetworkBehaviour : MonoBehaviour
     {
-        public ulong NetworkObjectId { get; internal set; }
-        public bool IsServer { get; internal set; }
-        public bool IsOwner { get; internal set; }
-        public NetworkObject NetworkObject { get { return GetComponent<NetworkObject>(); } }
+        public NetworkManager NetworkManager
+        {
+            get { return NetworkManager.Singleton; }
+        }
+
+        public NetworkObject NetworkObject
+        {
+            get { return GetComponentInParent<NetworkObject>(true); }
+        }
+
+        public ulong NetworkObjectId
+        {
+            get { return NetworkObject != null ? NetworkObject.NetworkObjectId : 0; }
+        }
+
+        public bool IsServer
+        {
+            get { return NetworkManager != null && NetworkManager.IsServer; }
+        }
+
+        public bool IsClient
+        {
+            get { return NetworkManager != null && NetworkManager.IsClient; }
+        }
+
+        public bool IsHost
+        {
+            get { return NetworkManager != null && NetworkManager.IsHost; }
+        }
+
+        public bool IsOwner
+        {
+            get
+            {
+                NetworkObject networkObject = NetworkObject;
+                return networkObject != null && NetworkManager != null && NetworkManager.IsListening
+                    && networkObject.OwnerClientId == NetworkManager.LocalClientId;
+            }
+        }
 
         public virtual void OnNetworkSpawn()
+        {
+        }
+
+        public virtual void OnNetworkDespawn()
         {
         }
     }
 
     public class NetworkObject : MonoBehaviour
     {
-        public ulong NetworkObjectId { get; internal set; }
+        public ulong NetworkObjectId { get; private set; }
+
+        /// <summary>
+        /// The server (0) until the host part calls ChangeOwnership.
+        /// </summary>
+        public ulong OwnerClientId { get; private set; }
+
+        /// <summary>
+        /// True only for the object that was spawned, not for a copy made of it by Instantiate.
+        /// </summary>
+        public bool IsSpawned
+        {
+            get
+            {
+                NetworkManager manager = NetworkManager.Singleton;
+                NetworkObject spawned;
+                return manager != null && manager.SpawnManager != null
+                    && manager.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out spawned) && spawned == this;
+            }
+        }
+
+        public void Spawn()
+        {
+            NetworkManager manager = NetworkManager.Singleton;
+            if (manager == null || !manager.IsListening)
+            {
+                throw new InvalidOperationException("[Netcode] Start a host or client before spawning objects.");
+            }
+            if (IsSpawned)
+            {
+                throw new InvalidOperationException("[Netcode] Object " + NetworkObjectId + " is already spawned.");
+            }
+            NetworkObjectId = manager.SpawnManager.nextObjectId++;
+            OwnerClientId = 0;
+            manager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
+            foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>(true))
+            {
+                behaviour.OnNetworkSpawn();
+            }
+        }
+
+        /// <summary>
+        /// Only on this machine, like spawning.
+        /// </summary>
+        public void ChangeOwnership(ulong newOwnerClientId)
+        {
+            OwnerClientId = newOwnerClientId;
+        }
+
+        internal void Despawn()
+        {
+            if (!IsSpawned)
+            {
+                return;
+            }
+            NetworkManager.Singleton.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
+            foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>(true))
+            {
+                behaviour.OnNetworkDespawn();
+            }
+        }
+
+        void OnDestroy()
+        {
+            Despawn();
+        }
     }
 }
