@@ -68,6 +68,7 @@ namespace Unity.Netcode
             writer.Write(value.w);
         }
 
+        // The buffer is managed memory, so there is nothing to free.
         public void Dispose()
         {
         }
