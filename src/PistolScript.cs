@@ -1263,7 +1263,7 @@ namespace CompanyPistol.Scripts
             ref Vector3 characterImpactPoint, ref Quaternion characterImpactRotation)
         {
             bool hit = false;
-            int enemyMask = 19 << LayerMask.NameToLayer("Enemies");
+            int enemyMask = 1 << LayerMask.NameToLayer("Enemies");
             RaycastHit enemyHit;
             // This ray has no length limit and is not cut short by blockDistance. Only colliders
             // in the mask are tested.
@@ -1283,7 +1283,7 @@ namespace CompanyPistol.Scripts
             }
 
             // Landmines are pressed and exploded; turrets go berserk.
-            int mapMask = 21 << LayerMask.NameToLayer("MapHazards");
+            int mapMask = 1 << LayerMask.NameToLayer("MapHazards");
             RaycastHit hazardHit;
             if (Physics.Raycast(origin, direction, out hazardHit, float.PositiveInfinity, mapMask))
             {
