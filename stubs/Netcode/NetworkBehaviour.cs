@@ -27,31 +27,7 @@ namespace Unity.Netcode
             get { return NetworkManager != null && NetworkManager.IsServer; }
         }
 
-        public bool IsClient
-        {
-            get { return NetworkManager != null && NetworkManager.IsClient; }
-        }
-
-        public bool IsHost
-        {
-            get { return NetworkManager != null && NetworkManager.IsHost; }
-        }
-
-        public bool IsOwner
-        {
-            get
-            {
-                NetworkObject networkObject = NetworkObject;
-                return networkObject != null && NetworkManager != null && NetworkManager.IsListening
-                    && networkObject.OwnerClientId == NetworkManager.LocalClientId;
-            }
-        }
-
         public virtual void OnNetworkSpawn()
-        {
-        }
-
-        public virtual void OnNetworkDespawn()
         {
         }
     }
@@ -59,11 +35,6 @@ namespace Unity.Netcode
     public class NetworkObject : MonoBehaviour
     {
         public ulong NetworkObjectId { get; private set; }
-
-        /// <summary>
-        /// The server (0) until the host part calls ChangeOwnership.
-        /// </summary>
-        public ulong OwnerClientId { get; private set; }
 
         /// <summary>
         /// True only for the object that was spawned, not for a copy made of it by Instantiate.
@@ -91,20 +62,11 @@ namespace Unity.Netcode
                 throw new InvalidOperationException("[Netcode] Object " + NetworkObjectId + " is already spawned.");
             }
             NetworkObjectId = manager.SpawnManager.nextObjectId++;
-            OwnerClientId = 0;
             manager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>(true))
             {
                 behaviour.OnNetworkSpawn();
             }
-        }
-
-        /// <summary>
-        /// Only on this machine, like spawning.
-        /// </summary>
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            OwnerClientId = newOwnerClientId;
         }
 
         internal void Despawn()
@@ -114,10 +76,6 @@ namespace Unity.Netcode
                 return;
             }
             NetworkManager.Singleton.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
-            foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>(true))
-            {
-                behaviour.OnNetworkDespawn();
-            }
         }
 
         void OnDestroy()

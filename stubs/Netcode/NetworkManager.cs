@@ -40,10 +40,6 @@ namespace Unity.Netcode
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
-        public bool IsHost
-        {
-            get { return IsServer && IsClient; }
-        }
 
         /// <summary>
         /// 0 on the host; on a client, the id the server sent once it accepted the connection.
@@ -310,11 +306,6 @@ namespace Unity.Netcode
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback)
         {
             handlers[name] = callback;
-        }
-
-        public void UnregisterNamedMessageHandler(string name)
-        {
-            handlers.Remove(name);
         }
 
         /// <summary>

@@ -46,11 +46,6 @@ namespace UnityEngine
             return assets.TryGetValue(assetName, out asset) ? asset as T : null;
         }
 
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            assets.Clear();
-        }
-
         void Parse(string[] lines)
         {
             // Each open line is kept with its indentation, so a deeper line applies to it.

@@ -30,7 +30,6 @@ namespace UnityEngine
             Time.deltaTime = seconds;
             Time.unscaledDeltaTime = seconds;
             Time.time += seconds;
-            Time.frameCount++;
 
             List<MonoBehaviour> started = new List<MonoBehaviour>();
             bool more = true;
@@ -122,7 +121,6 @@ namespace UnityEngine
             Time.time = 0f;
             Time.deltaTime = 0f;
             Time.unscaledDeltaTime = 0f;
-            Time.frameCount = 0;
             GUI.BeginFrame();
             UnityEngine.InputSystem.Keyboard.ResetKeys();
         }
@@ -361,7 +359,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Debug

@@ -65,11 +65,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string value)
-        {
-            return tag == value;
-        }
-
         /// <summary>
         /// Activation wakes the behaviours that were never awake and enables the others; deactivation
         /// disables them and stops their coroutines.
@@ -261,11 +256,6 @@ namespace UnityEngine
             set { owner.tag = value; }
         }
 
-        public bool CompareTag(string value)
-        {
-            return owner.tag == value;
-        }
-
         public T GetComponent<T>()
         {
             return owner.GetComponent<T>();
@@ -345,15 +335,6 @@ namespace UnityEngine
             Coroutines.Add(coroutine);
             coroutine.Step();
             return coroutine;
-        }
-
-        public void StopCoroutine(Coroutine coroutine)
-        {
-            if (coroutine != null)
-            {
-                coroutine.finished = true;
-                Coroutines.Remove(coroutine);
-            }
         }
 
         public void StopAllCoroutines()

@@ -110,18 +110,6 @@ namespace UnityEngine
             EngineHost.ScheduleDestroy(target, Time.time + Math.Max(0f, delay));
         }
 
-        public static void DestroyImmediate(Object target)
-        {
-            if (!IsNull(target))
-            {
-                EngineHost.DestroyNow(target);
-            }
-        }
-
-        public static void DontDestroyOnLoad(Object target)
-        {
-        }
-
         /// <summary>
         /// Active objects in the scene only, as in Unity; assets are not searched.
         /// </summary>
@@ -163,10 +151,6 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject, new()
-        {
-            return new T();
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -178,10 +162,5 @@ namespace UnityEngine
         }
 
         public int order { get; private set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class SerializeField : Attribute
-    {
     }
 }

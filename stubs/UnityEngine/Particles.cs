@@ -113,16 +113,9 @@ namespace UnityEngine
 
             public MinMaxCurve rateOverTime { get { return system.rateOverTime; } set { system.rateOverTime = value; } }
 
-            public int burstCount { get { return system.bursts.Length; } }
-
             public void SetBursts(Burst[] bursts)
             {
                 system.bursts = (Burst[])bursts.Clone();
-            }
-
-            public Burst GetBurst(int index)
-            {
-                return system.bursts[index];
             }
         }
 

@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.Transform: a parent and children, local placement, and world
 // position and rotation composed through the parents.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> ChildList = new List<Transform>();
         Transform parentValue;
@@ -33,33 +32,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount
-        {
-            get { return ChildList.Count; }
-        }
-
-        public Transform GetChild(int index)
-        {
-            return ChildList[index];
-        }
-
-        public Transform Find(string childName)
-        {
-            foreach (Transform child in ChildList)
-            {
-                if (child.name == childName)
-                {
-                    return child;
-                }
-            }
-            return null;
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return new List<Transform>(ChildList).GetEnumerator();
-        }
-
         public Vector3 lossyScale
         {
             get
@@ -81,12 +53,6 @@ namespace UnityEngine
             set { localRotation = parentValue != null ? Quaternion.Inverse(parentValue.rotation) * value : value; }
         }
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
-
         public Vector3 localEulerAngles
         {
             get { return localRotation.eulerAngles; }
@@ -103,11 +69,6 @@ namespace UnityEngine
             get { return rotation * Vector3.right; }
         }
 
-        public Vector3 up
-        {
-            get { return rotation * Vector3.up; }
-        }
-
         public Vector3 TransformPoint(Vector3 point)
         {
             return position + rotation * Vector3.Scale(lossyScale, point);
@@ -121,16 +82,6 @@ namespace UnityEngine
                 scale.x != 0f ? local.x / scale.x : 0f,
                 scale.y != 0f ? local.y / scale.y : 0f,
                 scale.z != 0f ? local.z / scale.z : 0f);
-        }
-
-        public Vector3 TransformDirection(Vector3 direction)
-        {
-            return rotation * direction;
-        }
-
-        public Vector3 InverseTransformDirection(Vector3 direction)
-        {
-            return Quaternion.Inverse(rotation) * direction;
         }
 
         public void SetParent(Transform newParent)
@@ -172,11 +123,6 @@ namespace UnityEngine
             Quaternion turn = Quaternion.AngleAxis(angle, axis);
             position = point + turn * (position - point);
             rotation = turn * rotation;
-        }
-
-        public void Rotate(Vector3 eulers)
-        {
-            localRotation = localRotation * Quaternion.Euler(eulers);
         }
 
         public bool IsChildOf(Transform other)
