@@ -133,12 +133,9 @@ namespace UnityEngine
                 }
                 foreach (FieldInfo field in type.GetFields(Fields))
                 {
-                    if (field.IsInitOnly && field.FieldType.IsArray == false && !IsList(field.FieldType))
-                    {
-                        continue;
-                    }
                     if (field.IsInitOnly)
                     {
+                        // A readonly list keeps its own instance and takes the original's items.
                         CopyInto(field.GetValue(from), field.GetValue(to), map);
                         continue;
                     }
