@@ -3172,6 +3172,8 @@ namespace CompanyPistol.Scripts
                 DrawBox(cx - thickness * 0.5f - grow, cy + gap - grow, thickness + grow * 2f, arm + grow * 2f, color);
                 DrawBox(cx - thickness * 0.5f - grow, cy - thickness * 0.5f - grow, thickness + grow * 2f, thickness + grow * 2f, color);
             }
+            // GUI.color tints the labels below as well, so the crosshair colour is undone first.
+            GUI.color = saved;
 
             if (ammoStyle == null)
             {

@@ -49,6 +49,7 @@ namespace CompanyPistol.Tests
             AudioSource impact = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(source => source.name == "RockImpact(Clone)");
             Assert.True(Vector3.Distance(new Vector3(0f, 1.6f, 19.75f), impact.transform.position) < 0.001f);
             Assert.InRange(impact.pitch, 0.75f, 1.35f);
+            Assert.True(impact.isPlaying);
 
             Level.RunFrames(97);
             Assert.True(impact != null);

@@ -43,6 +43,7 @@ namespace UnityEngine
         public bool mute;
         public float spatialBlend;
         public bool loop;
+        public bool playOnAwake = true;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
         public readonly List<AudioPlay> played = new List<AudioPlay>();
         AudioClip playingClip;

@@ -233,6 +233,11 @@ namespace UnityEngine
             {
                 behaviour.enableSent = true;
                 Send(behaviour, "OnEnable");
+                // As in Unity, an audio source with playOnAwake plays its clip each time it is enabled.
+                if (behaviour is AudioSource source && source.playOnAwake)
+                {
+                    source.Play();
+                }
             }
         }
 

@@ -22,7 +22,10 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            Labels.Add(new DrawnLabel { rect = position, text = text, color = style.normal.textColor });
+            // GUI.color tints text as well as textures.
+            Color textColor = style.normal.textColor;
+            Color tinted = new Color(textColor.r * color.r, textColor.g * color.g, textColor.b * color.b, textColor.a * color.a);
+            Labels.Add(new DrawnLabel { rect = position, text = text, color = tinted });
         }
 
         /// <summary>

@@ -184,6 +184,12 @@ namespace UnityEngine
                 float ax = Math.Abs(sinX) >= 1f ? (float)(Math.Sign(sinX) * Math.PI / 2) : (float)Math.Asin(sinX);
                 float ay = (float)Math.Atan2(2f * (w * y + x * z), 1f - 2f * (x * x + y * y));
                 float az = (float)Math.Atan2(2f * (w * z + x * y), 1f - 2f * (x * x + z * z));
+                if (Math.Abs(sinX) > 0.999999f)
+                {
+                    // Gimbal lock: y and z turn about the same axis, and all of it goes on y.
+                    ay = (float)Math.Atan2(Math.Sign(sinX) * 2f * (x * y - w * z), 1f - 2f * (y * y + z * z));
+                    az = 0f;
+                }
                 return new Vector3(Wrap(ax * Mathf.Rad2Deg), Wrap(ay * Mathf.Rad2Deg), Wrap(az * Mathf.Rad2Deg));
             }
         }
@@ -209,8 +215,13 @@ namespace UnityEngine
             Vector3 r = Vector3.Cross(upwards, f).normalized;
             if (r.sqrMagnitude == 0f)
             {
-                // Forward is along up: any right axis at right angles will do.
-                r = Vector3.Cross(Vector3.forward, f).sqrMagnitude > 0f ? Vector3.Cross(Vector3.forward, f).normalized : Vector3.right;
+                // Forward is along up: as Unity documents, the shortest turn from +z onto forward.
+                Vector3 axis = Vector3.Cross(Vector3.forward, f);
+                if (axis.sqrMagnitude == 0f)
+                {
+                    return f.z > 0f ? identity : AngleAxis(180f, Vector3.up);
+                }
+                return AngleAxis((float)Math.Acos(Mathf.Clamp(f.z, -1f, 1f)) * Mathf.Rad2Deg, axis);
             }
             Vector3 u = Vector3.Cross(f, r);
             // The rotation matrix has columns r, u, f.

@@ -41,13 +41,15 @@ namespace UnityEngine
             return ReferenceEquals(value, null) || value.destroyed;
         }
 
+        /// <summary>
+        /// As in Unity, a destroyed object equals null, and two objects are otherwise compared by
+        /// identity, destroyed or not.
+        /// </summary>
         public static bool operator ==(Object a, Object b)
         {
-            bool aNull = IsNull(a);
-            bool bNull = IsNull(b);
-            if (aNull || bNull)
+            if (ReferenceEquals(a, null) || ReferenceEquals(b, null))
             {
-                return aNull && bNull;
+                return IsNull(a) && IsNull(b);
             }
             return ReferenceEquals(a, b);
         }
@@ -65,7 +67,7 @@ namespace UnityEngine
         public override bool Equals(object other)
         {
             Object otherObject = other as Object;
-            if (otherObject == null && other != null)
+            if (other != null && !(other is Object))
             {
                 return false;
             }
