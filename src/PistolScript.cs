@@ -209,6 +209,8 @@ namespace CompanyPistol.Scripts
             base.GrabItem();
             EnsurePluginInstance();
             canShoot = true;
+            // A pick-up is a first grab, whatever a previous holder did with the gun.
+            wasPocketedBefore = false;
             LoadSoundItems();
             EnsureTiltApplier();
         }

@@ -26,6 +26,10 @@ namespace CompanyPistol.Tests
             Player.EquipHeldItem();
             AudioPlay grab = Assert.Single(Player.itemAudio.played, play => play.clip.name == "Grab");
             Assert.Equal(0.3f, grab.volume, 3);
+            // A pick-up after a pocket and a drop is a first grab again.
+            Player.PocketHeldItem();
+            Player.GrabObject(Pistol);
+            Assert.Single(Player.itemAudio.played, play => play.clip.name == "Grab");
 
             Class1.PluginForThePistol.instance.EquipSoundVolume.Value = 0f;
             Player.PocketHeldItem();
