@@ -2024,6 +2024,9 @@ namespace CompanyPistol.Scripts
             }
             AnimatorStateInfo info = animator.GetCurrentAnimatorStateInfo(0);
             int hash = info.shortNameHash;
+            // A state entered again, as Fire is on every shot, starts over at a lower normalized
+            // time, which begins a new stay in that state.
+            bool restarted = info.normalizedTime < watchedNormalizedTime;
             // A stall needs speed above 0 and a clip longer than 0.02 s, so a paused Animator or a
             // near-empty clip never triggers a rebuild. Example: normalizedTime held at 0.97 for
             // 2.1 s rebuilds the copy.
@@ -2039,7 +2042,7 @@ namespace CompanyPistol.Scripts
                 return;
             }
             // The default state is exempt, so idling in it forever is never treated as stuck.
-            if (hash != watchedStateHash)
+            if (hash != watchedStateHash || restarted)
             {
                 watchedStateHash = hash;
                 watchedStateSince = Time.time;
@@ -2221,7 +2224,9 @@ namespace CompanyPistol.Scripts
             }
             // delayFinished drives the animated model, the custom hands and the pending trigger
             // together, so all three appear in the same frame.
-            bool delayFinished = mine && Time.time - mineSince >= PickupShowDelay;
+            // A copy that TriggerGunAnimation showed early also ends the delay, since its moved-back
+            // mineSince can fall a rounding error short of it.
+            bool delayFinished = mine && (animatedRoot != null || Time.time - mineSince >= PickupShowDelay);
             UpdateModelVisibility(mine, delayFinished, busyHide);
             if (busyHide)
             {

@@ -1,5 +1,6 @@
 using System.Linq;
 using CompanyPistol.Example;
+using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -59,6 +60,49 @@ namespace CompanyPistol.Tests
             Assert.True(Part("HandsModel").enabled);
             Assert.False(Player.thisPlayerModelArms.enabled);
             Assert.False(Pistol.GetComponentsInChildren<Animator>(true).First().gameObject.activeSelf);
+        }
+
+        /// <summary>
+        /// Clicks inside a frame's Update, where the game handles its input.
+        /// </summary>
+        class Clicker : MonoBehaviour
+        {
+            public PlayerControllerB player;
+            public bool click;
+
+            void Update()
+            {
+                if (click)
+                {
+                    click = false;
+                    player.UseHeldItem();
+                }
+            }
+        }
+
+        // J11: a shot inside the pick-up delay shows the copy at once with its Fire trigger, and
+        // steady fire, which enters Fire again on every shot, keeps that copy.
+        [Fact]
+        public void AShotShowsTheCopyAtOnceAndSteadyFireKeepsIt()
+        {
+            StartWithPistol(false);
+            Clicker clicker = new GameObject("Clicker").AddComponent<Clicker>();
+            clicker.player = Player;
+            Player.PocketHeldItem();
+            Level.RunFrames(4);
+            Player.EquipHeldItem();
+            Level.RunFrames(1);
+            clicker.click = true;
+            Level.RunFrames(1);
+            Transform copy = LiveCopy();
+            Assert.Contains("Fire", copy.GetComponent<Animator>().firedTriggers);
+
+            for (int i = 0; i < 9; i++)
+            {
+                Level.RunFrames(11);
+                Player.UseHeldItem();
+            }
+            Assert.Same(copy, LiveCopy());
         }
 
         // J11: busy hides both models and gives the arms back; the gun reappears with the draw
