@@ -3179,7 +3179,8 @@ namespace CompanyPistol.Scripts
                 DrawBox(cx - thickness * 0.5f - grow, cy + gap - grow, thickness + grow * 2f, arm + grow * 2f, color);
                 DrawBox(cx - thickness * 0.5f - grow, cy - thickness * 0.5f - grow, thickness + grow * 2f, thickness + grow * 2f, color);
             }
-            // GUI.color tints the labels below as well, so the crosshair colour is undone first.
+            // DrawBox changes GUI.color, which tints the labels below as well, so it is restored
+            // here, before them and for other OnGUI code.
             GUI.color = saved;
 
             if (ammoStyle == null)
@@ -3220,9 +3221,6 @@ namespace CompanyPistol.Scripts
                     + "Position " + tunePos.ToString("F3") + "   Rotation " + tuneRot.ToString("F1");
                 GUI.Label(new Rect(20f, 20f, Screen.width * 0.7f, 140f), info, tuneStyle);
             }
-
-            // DrawBox changes GUI.color, so it is restored for other OnGUI code.
-            GUI.color = saved;
         }
 
         /// <summary>
