@@ -2285,7 +2285,7 @@ namespace CompanyPistol.Scripts
             if (!vanillaArmsSearched)
             {
                 vanillaArmsSearched = true;
-                FieldInfo field = typeof(PlayerControllerB).GetField("thisPlayerModelArms", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                FieldInfo field = typeof(PlayerControllerB).GetField("thisPlayerModelArms", AnyInstance);
                 vanillaArms = field != null ? field.GetValue(local) as Renderer : null;
                 if (vanillaArms == null)
                 {
@@ -3032,7 +3032,7 @@ namespace CompanyPistol.Scripts
             {
                 radMechApiLogged = true;
                 StringBuilder sb = new StringBuilder("[CompanyPistol] RadMechAI wake-related members: ");
-                foreach (MemberInfo member in type.GetMembers(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+                foreach (MemberInfo member in type.GetMembers(BindingFlags.DeclaredOnly | AnyInstance))
                 {
                     string lower = member.Name.ToLowerInvariant();
                     bool interesting = lower.Contains("active") || lower.Contains("dormant") || lower.Contains("disabled")
@@ -3055,7 +3055,7 @@ namespace CompanyPistol.Scripts
             }
 
             // Boolean fields that mark the mech as dormant or awake.
-            foreach (FieldInfo field in type.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+            foreach (FieldInfo field in type.GetFields(BindingFlags.DeclaredOnly | AnyInstance))
             {
                 if (field.FieldType != typeof(bool))
                 {
@@ -3089,7 +3089,7 @@ namespace CompanyPistol.Scripts
             }
 
             // Built-in wake methods if this version ships any.
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+            foreach (MethodInfo method in type.GetMethods(BindingFlags.DeclaredOnly | AnyInstance))
             {
                 if (method.GetParameters().Length != 0 || method.IsAbstract || method.ContainsGenericParameters)
                 {
