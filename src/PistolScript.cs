@@ -215,7 +215,7 @@ namespace CompanyPistol.Scripts
             EnsureTiltApplier();
         }
 
-        static float plugin_DrawSoundVolume()
+        static float GetDrawSoundVolume()
         {
             var plugin = Class1.PluginForThePistol.instance;
             return (plugin != null && plugin.DrawSoundVolume != null) ? plugin.DrawSoundVolume.Value : 1f;
@@ -549,9 +549,6 @@ namespace CompanyPistol.Scripts
             int hitVehicle = extras.hitVehicle ? 1 : 0;
             int startReload = extras.startReload ? 1 : 0;
             int igniteHood = extras.igniteHood ? 1 : 0;
-            int ammoLeft = extras.ammoLeft;
-            Vector3 vehiclePoint = extras.vehiclePoint;
-            Quaternion vehicleRotation = extras.vehicleRotation;
             foreach (ulong clientId in manager.ConnectedClientsIds)
             {
                 // The host is skipped because it played the effects through the direct call above.
@@ -577,9 +574,9 @@ namespace CompanyPistol.Scripts
                     writer.WriteValueSafe(characterImpactRotation);
                     writer.WriteValueSafe(pitch);
                     writer.WriteValueSafe(hitVehicle);
-                    writer.WriteValueSafe(vehiclePoint);
-                    writer.WriteValueSafe(vehicleRotation);
-                    writer.WriteValueSafe(ammoLeft);
+                    writer.WriteValueSafe(extras.vehiclePoint);
+                    writer.WriteValueSafe(extras.vehicleRotation);
+                    writer.WriteValueSafe(extras.ammoLeft);
                     writer.WriteValueSafe(startReload);
                     writer.WriteValueSafe(igniteHood);
                     manager.CustomMessagingManager.SendNamedMessage(FxMessageName, clientId, writer, NetworkDelivery.Reliable);
@@ -698,10 +695,9 @@ namespace CompanyPistol.Scripts
             }
             else
             {
-                int amount = damage;
                 using (FastBufferWriter writer = new FastBufferWriter(16, Allocator.Temp))
                 {
-                    writer.WriteValueSafe(amount);
+                    writer.WriteValueSafe(damage);
                     manager.CustomMessagingManager.SendNamedMessage(DamageMessageName, target.actualClientId, writer, NetworkDelivery.Reliable);
                 }
             }
@@ -2250,7 +2246,7 @@ namespace CompanyPistol.Scripts
             if (pendingDrawSound && delayFinished && animatedRoot != null)
             {
                 pendingDrawSound = false;
-                PlayGrabSound(plugin_DrawSoundVolume());
+                PlayGrabSound(GetDrawSoundVolume());
             }
 
             if (animatedRoot != null)
@@ -2626,7 +2622,7 @@ namespace CompanyPistol.Scripts
             emission.rateOverTime = 0f;
             // All 22 sparks come in one burst at time 0. With a rate of 0 over time, nothing
             // follows.
-            emission.SetBursts(new ParticleSystem.Burst[] { new ParticleSystem.Burst(0f, (short)22) });
+            emission.SetBursts(new ParticleSystem.Burst[] { new ParticleSystem.Burst(0f, 22) });
 
             ParticleSystem.ShapeModule shape = system.shape;
             shape.shapeType = ParticleSystemShapeType.Cone;
