@@ -686,10 +686,10 @@ namespace CompanyPistol.Scripts
             NetworkManager manager = NetworkManager.Singleton;
             // Offline, or when the target is this machine's own player, damage is applied
             // directly. Any other player is sent a Damage message to their own client.
-            bool hostedByMe = manager == null || !manager.IsListening || target.actualClientId == manager.LocalClientId;
+            bool applyDirectly = manager == null || !manager.IsListening || target.actualClientId == manager.LocalClientId;
 
             // Damage belongs to the owning client, so remote players get a message.
-            if (hostedByMe)
+            if (applyDirectly)
             {
                 target.DamagePlayer(damage, true, true, CauseOfDeath.Gunshots);
             }
@@ -925,7 +925,7 @@ namespace CompanyPistol.Scripts
 
             int beforeHp = ReadIntField(vehicle, "carHP");
             bool usedGameMethod = false;
-            int itemId = shooter.gameObject.GetInstanceID();
+            int shooterObjectId = shooter.gameObject.GetInstanceID();
 
             // Count pistol shots on this cruiser, and remember its starting health
             // the first time we see it.
@@ -952,8 +952,8 @@ namespace CompanyPistol.Scripts
             // Example with carHP 50: 50 / 12 gives 4 per shot (integer division), so 44 are gone
             // after eleven shots and the twelfth deals max(4, 6) = 6. With maxHp under 12 the
             // division gives 0, and the floor of 1 applies.
-            bool insideHood = shots >= ShotsToExplodeCruiser;
-            if (insideHood)
+            bool finalShot = shots >= ShotsToExplodeCruiser;
+            if (finalShot)
             {
                 damage = Mathf.Max(damage, beforeHp > 0 ? beforeHp : maxHp);
             }
@@ -976,7 +976,7 @@ namespace CompanyPistol.Scripts
             }
             if (!usedGameMethod)
             {
-                vehicle.DealDamageClientRpc(damage, itemId);
+                vehicle.DealDamageClientRpc(damage, shooterObjectId);
 
                 // HP is read again only to see whether the RPC changed it on this side. Because
                 // beforeHp is int.MinValue for a missing field, no direct write happens then.
@@ -1594,19 +1594,19 @@ namespace CompanyPistol.Scripts
             // ApplyReloadTilt then tilts the gun instead. A Reload sent later from the pending
             // slot sets it to true.
             reloadUsesAnimation = TriggerGunAnimation("Reload");
-            AudioClip reloadSource = Class1.PluginForThePistol.instance != null ? Class1.PluginForThePistol.instance.Reload : null;
-            if (reloadSource == null)
+            AudioClip reloadClip = Class1.PluginForThePistol.instance != null ? Class1.PluginForThePistol.instance.Reload : null;
+            if (reloadClip == null)
             {
                 return;
             }
             if (playerHeldBy != null && playerHeldBy.itemAudio != null)
             {
-                playerHeldBy.itemAudio.PlayOneShot(reloadSource);
+                playerHeldBy.itemAudio.PlayOneShot(reloadClip);
             }
             else
             {
                 // With no holder audio, the clip is played as a one-shot at the pistol's position.
-                AudioSource.PlayClipAtPoint(reloadSource, transform.position);
+                AudioSource.PlayClipAtPoint(reloadClip, transform.position);
             }
         }
 
@@ -2603,8 +2603,8 @@ namespace CompanyPistol.Scripts
             GameObject holder = new GameObject("CompanyPistol_CruiserSparks");
             holder.transform.SetPositionAndRotation(point, rotation);
             ParticleSystem system = holder.AddComponent<ParticleSystem>();
-            // The system is stopped first for the same reason: main.duration can only be set on a
-            // stopped system.
+            // A new ParticleSystem starts playing at once, and main.duration can only be set on a
+            // stopped system, so it is stopped first.
             system.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
 
             ParticleSystem.MainModule main = system.main;
@@ -2790,7 +2790,7 @@ namespace CompanyPistol.Scripts
 
             // Child effects and sounds whose names mention fire.
             int childEffects = 0;
-            ParticleSystem prefab = null;
+            ParticleSystem cloneSource = null;
             StringBuilder names = new StringBuilder();
             foreach (ParticleSystem system in nearest.GetComponentsInChildren<ParticleSystem>(true))
             {
@@ -2812,9 +2812,9 @@ namespace CompanyPistol.Scripts
                 }
                 ActivateChain(system.transform, nearest.transform);
                 system.Play(true);
-                if (prefab == null)
+                if (cloneSource == null)
                 {
-                    prefab = system;
+                    cloneSource = system;
                 }
                 childEffects++;
                 builtInCalls++;
@@ -2865,10 +2865,10 @@ namespace CompanyPistol.Scripts
             }
 
             // The flame goes where a found fire effect sits, or at the hit point otherwise.
-            Vector3 firePoint = prefab != null ? prefab.transform.position : hitPoint;
-            bool cloned = prefab != null && SpawnClonedFire(prefab, nearest.transform);
-            ParticleSystemRenderer prefabRenderer = prefab != null ? prefab.GetComponent<ParticleSystemRenderer>() : null;
-            bool ownFlame = SpawnFallbackFire(nearest.transform, firePoint, prefabRenderer);
+            Vector3 firePoint = cloneSource != null ? cloneSource.transform.position : hitPoint;
+            bool cloned = cloneSource != null && SpawnClonedFire(cloneSource, nearest.transform);
+            ParticleSystemRenderer cloneSourceRenderer = cloneSource != null ? cloneSource.GetComponent<ParticleSystemRenderer>() : null;
+            bool ownFlame = SpawnFallbackFire(nearest.transform, firePoint, cloneSourceRenderer);
             // When nothing was lit at all, the cruiser is released so that a later igniteHood shot
             // tries again.
             if (!cloned && !ownFlame && builtInCalls == 0)
