@@ -13,6 +13,7 @@ namespace UnityEngine
         static readonly List<Object> assets = new List<Object>();
         static readonly List<KeyValuePair<Object, float>> pendingDestroys = new List<KeyValuePair<Object, float>>();
         static readonly Dictionary<Type, Dictionary<string, MethodInfo>> messageCache = new Dictionary<Type, Dictionary<string, MethodInfo>>();
+        static readonly Dictionary<Type, int> executionOrderCache = new Dictionary<Type, int>();
         static readonly string[] MessageNames = { "Awake", "OnEnable", "Start", "Update", "LateUpdate", "OnGUI", "OnDisable", "OnDestroy" };
 
         /// <summary>
@@ -192,10 +193,20 @@ namespace UnityEngine
             return behaviours.OrderBy(ExecutionOrder).ToList();
         }
 
+        /// <summary>
+        /// Read once per type, as the frame loop asks for it several times a frame.
+        /// </summary>
         static int ExecutionOrder(MonoBehaviour behaviour)
         {
-            DefaultExecutionOrder order = behaviour.GetType().GetCustomAttribute<DefaultExecutionOrder>(true);
-            return order != null ? order.order : 0;
+            Type type = behaviour.GetType();
+            int order;
+            if (!executionOrderCache.TryGetValue(type, out order))
+            {
+                DefaultExecutionOrder attribute = type.GetCustomAttribute<DefaultExecutionOrder>(true);
+                order = attribute != null ? attribute.order : 0;
+                executionOrderCache[type] = order;
+            }
+            return order;
         }
 
         internal static List<Behaviour> ActiveBehavioursUnder(GameObject root)
